@@ -128,6 +128,7 @@ public class Downloader : MonoBehaviour
 
                 if (File.Exists(outputFileName))
                 {
+                    File.Delete(outputFileName + "_");
                     File.Move(outputFileName, outputFileName + "_");
                 }
 
