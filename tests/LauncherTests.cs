@@ -26,7 +26,7 @@ public class CRC32Tests
     public void GetCrc32AndCopyCopiesAndCountsPastItsBuffer()
     {
         byte[] input = new byte[20000];
-        new System.Random(1).NextBytes(input);
+        new Random(1).NextBytes(input);
         Crc32 reference = new Crc32();
         reference.Update(input);
         CRC32 crc32 = new CRC32();
