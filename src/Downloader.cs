@@ -151,6 +151,7 @@ public class Downloader : MonoBehaviour
                             curProgress = (((float)curSize / (float)totalSize)) * 100;
                             yield return null;
                         }
+                        zippedStream.Close();
                     }
                 }
             }
@@ -201,6 +202,7 @@ public class Downloader : MonoBehaviour
     IEnumerator checkFiles(string type, bool force = false)
     {
         changedFiles.Clear();
+        downloadPath = "";
 
         downloadStatus.text = "Gathering file list...";
 
@@ -229,7 +231,7 @@ public class Downloader : MonoBehaviour
                     if (files[0] != "output_log.txt")
                     {
                         FileInfo fileInfo = new FileInfo(dataPath + "/" + files[0]);
-                        downloadStatus.text = "Checking file " + (i + 1) + "/" + (fileList.Length - 1) + "...";
+                        downloadStatus.text = "Checking file " + i + "/" + (fileList.Length - 1) + "...";
 
                         bool changed = force || !fileInfo.Exists;
                         if (!changed)
@@ -293,6 +295,11 @@ public class Downloader : MonoBehaviour
 
                     yield return StartCoroutine(checkFiles("game"));
 
+                    if (downloadPath == "")
+                    {
+                        yield break;
+                    }
+
                     if (changedFiles.Count == 0)
                     {
                         setButton(true, "PLAY");
@@ -314,6 +321,11 @@ public class Downloader : MonoBehaviour
             {
                 yield return StartCoroutine(checkFiles("launcher", true));
 
+                if (downloadPath == "")
+                {
+                    yield break;
+                }
+
                 setButton(true, "PATCH");
                 downloadStatus.text = "New launcher update required, press patch to start downloading!";
             }
@@ -330,6 +342,11 @@ public class Downloader : MonoBehaviour
             setButton(false, "PLAY");
 
             yield return StartCoroutine(FileDownload(downloadPath));
+
+            if (!File.Exists(dataPath + "/patch.zip"))
+            {
+                yield break;
+            }
 
             yield return StartCoroutine(ExtractDownload(dataPath + "/patch.zip", dataPath));
 
@@ -357,24 +374,29 @@ public class Downloader : MonoBehaviour
         UnityWebRequest www = UnityWebRequest.Get(httpPath + fileLocation);
         www.SendWebRequest();
 
+        curProgress = 0;
+
+        while (!www.isDone)
+        {
+            downloading = true;
+
+            curBytes = www.downloadedBytes;
+            curProgress = www.downloadProgress * 100;
+            yield return null;
+        }
+
         if (!www.isHttpError && !www.isNetworkError)
         {
-            curProgress = 0;
-
-            while (!www.downloadHandler.isDone)
-            {
-                downloading = true;
-
-                curBytes = www.downloadedBytes;
-                curProgress = www.downloadProgress * 100;
-                yield return null;
-            }
             curProgress = 100;
 
 
             File.WriteAllBytes(dataPath + "/patch.zip", www.downloadHandler.data);
 
             yield return null;
+        }
+        else
+        {
+            downloadStatus.text = "Update server is offline. Try again in a few minutes...";
         }
         downloading = false;
     }

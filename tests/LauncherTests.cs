@@ -43,9 +43,10 @@ public class DownloaderTests : IDisposable
 {
     const string NewData = "New game data available, press patch to start downloading!";
     const string UpToDate = "Game is up to date!";
+    const string Offline = "Update server is offline. Try again in a few minutes...";
 
     readonly string served = Folder(), install = Folder();
-    readonly server::UpdateServer updateServer;
+    server::UpdateServer updateServer;
     readonly string httpPath = "http://localhost:" + FreePort() + "/";
 
     public DownloaderTests()
@@ -73,12 +74,30 @@ public class DownloaderTests : IDisposable
         downloader.recheckButton();
         RunUntil(() => downloader.downloadStatus.text == UpToDate);
         Assert.Equal("PLAY", Label(downloader));
+
+        Directory.Delete(Path.Combine(served, "game"), true);
+        downloader.recheckButton();
+        RunUntil(() => downloader.downloadStatus.text == Offline);
+        for (int frame = 0; frame < 10; frame++)
+        {
+            MonoBehaviour.RunFrame();
+        }
+        Assert.Equal(Offline, downloader.downloadStatus.text);
+        Assert.False(downloader.mainButton.interactable);
     }
 
     [Fact]
     public void PatchInstallsTheChangedFiles()
     {
         Downloader downloader = Start(NewData);
+        updateServer.Dispose();
+        downloader.pressButton();
+        RunUntil(() => downloader.downloadStatus.text == Offline);
+        Assert.False(File.Exists(Path.Combine(install, "patch.zip")));
+
+        updateServer = new server::UpdateServer(served, httpPath);
+        downloader.recheckButton();
+        RunUntil(() => downloader.downloadStatus.text == NewData);
         Patch(downloader);
 
         string game = Path.Combine(served, "game", "windows");

@@ -285,19 +285,11 @@ namespace UnityEngine.Networking
 {
     public class DownloadHandler
     {
-        volatile bool done;
-
         public byte[] data { get; internal set; }
 
         public string text
         {
             get { return data == null ? "" : Encoding.UTF8.GetString(data); }
-        }
-
-        public bool isDone
-        {
-            get { return done; }
-            internal set { done = value; }
         }
     }
 
@@ -305,6 +297,7 @@ namespace UnityEngine.Networking
     public class UnityWebRequest
     {
         readonly string url;
+        volatile bool done;
 
         UnityWebRequest(string url)
         {
@@ -316,6 +309,11 @@ namespace UnityEngine.Networking
         public bool isNetworkError { get; private set; }
         public ulong downloadedBytes { get; private set; }
         public float downloadProgress { get; private set; }
+
+        public bool isDone
+        {
+            get { return done; }
+        }
 
         public static UnityWebRequest Get(string uri)
         {
@@ -342,7 +340,7 @@ namespace UnityEngine.Networking
                     downloadedBytes = (ulong)e.Result.Length;
                     downloadProgress = 1;
                 }
-                downloadHandler.isDone = true;
+                done = true;
                 operation.isDone = true;
                 client.Dispose();
             };

@@ -2,7 +2,7 @@
 // (default http://localhost:8080/), with the framework's HttpListener, as src/Downloader.cs asks for it.
 // launcher.txt, getversion.php and getpatchnotes.php are files of the folder, served as they are.
 // getplatformfiles.php?type=T&platform=P zips the folder's T/P/ in memory and answers
-// "<zip path>#<zip size>", then "<path>#<size>#<CRC32>" a file, a line each; the zip is then served at that path.
+// "<zip path>#<zip size>", then "<path>#<size>#<CRC32>" a file, a line each (no final newline); the zip is then served at that path.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -105,13 +105,13 @@ public class UpdateServer : IDisposable
                 zipStream.PutNextEntry(new ZipEntry(name));
                 using (FileStream input = File.OpenRead(file))
                 {
-                    list += name + "#" + input.Length + "#" + crc32.GetCrc32AndCopy(input, zipStream) + "\n";
+                    list += "\n" + name + "#" + input.Length + "#" + crc32.GetCrc32AndCopy(input, zipStream);
                 }
             }
         }
 
         string zipPath = type + "_" + platform + ".zip";
         zips[zipPath] = zip.ToArray();
-        return zipPath + "#" + zips[zipPath].Length + "\n" + list;
+        return zipPath + "#" + zips[zipPath].Length + list;
     }
 }
