@@ -297,7 +297,7 @@ namespace UnityEngine.Networking
     public class UnityWebRequest
     {
         readonly string url;
-        volatile bool done;
+        readonly AsyncOperation operation = new AsyncOperation();
 
         UnityWebRequest(string url)
         {
@@ -312,7 +312,7 @@ namespace UnityEngine.Networking
 
         public bool isDone
         {
-            get { return done; }
+            get { return operation.isDone; }
         }
 
         public static UnityWebRequest Get(string uri)
@@ -322,7 +322,6 @@ namespace UnityEngine.Networking
 
         public AsyncOperation SendWebRequest()
         {
-            AsyncOperation operation = new AsyncOperation();
             WebClient client = new WebClient();
             client.DownloadProgressChanged += (sender, e) =>
             {
@@ -340,7 +339,6 @@ namespace UnityEngine.Networking
                     downloadedBytes = (ulong)e.Result.Length;
                     downloadProgress = 1;
                 }
-                done = true;
                 operation.isDone = true;
                 client.Dispose();
             };
