@@ -148,7 +148,7 @@ public class Downloader : MonoBehaviour
                             outputFile.Write(dataBuffer, 0, bytesRead);
                             outputFile.Flush();
                             curSize += bytesRead;
-                            curProgress = (((float)curSize / (float)totalSize)) * 100;
+                            curProgress = (float)curSize / totalSize * 100;
                             yield return null;
                         }
                         zippedStream.Close();
@@ -172,7 +172,7 @@ public class Downloader : MonoBehaviour
 
             if (speedTimer >= 1.0f && downloadedBytes > 0)
             {
-                downSpeed = (float)((float)(downloadedBytes - prevBytes)) * 0.001f / 1024;
+                downSpeed = (downloadedBytes - prevBytes) * 0.001f / 1024;
                 downSpeed = Mathf.Round(downSpeed * 100) / 100;
                 speedTimer = 0.0f;
                 prevBytes = downloadedBytes;
@@ -477,7 +477,7 @@ public class Downloader : MonoBehaviour
 
     float BytesToGb(ulong bytes)
     {
-        return Mathf.Round( (((float)bytes / 1024f) / 1024f) / 1024f * 100f)/ 100;
+        return Mathf.Round(bytes / 1024f / 1024f / 1024f * 100f) / 100;
     }
 
 }
