@@ -91,8 +91,6 @@ public class Downloader : MonoBehaviour
         ZipConstants.DefaultCodePage = System.Text.Encoding.UTF8.CodePage;
         var zipFile = new ZipFile(zipPath);
 
-        CRC32 crc32 = new CRC32();
-
         long totalFiles = 0; long totalSize = 0;
 
         List<ZipEntry> extractFile = new List<ZipEntry>();
