@@ -58,7 +58,7 @@ public class Downloader : MonoBehaviour
 
     private void Start()
     {
-        System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 
         dataPath = Application.dataPath + "/../";
 
